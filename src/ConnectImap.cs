@@ -1,0 +1,6 @@
+namespace MqMailCheck
+{
+    class ConnectImap
+    {
+    }
+}
