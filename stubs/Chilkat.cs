@@ -127,13 +127,13 @@ namespace Chilkat
             _client = _log == null ? new ImapClient() : new ImapClient(new ProtocolLogger(_log, true));
             // Like the library's default, the server's certificate is accepted as it is.
             _client.ServerCertificateValidationCallback = (sender, certificate, chain, errors) => true;
-            if (!string.IsNullOrEmpty(HttpProxyHostname))
-            {
-                var credentials = string.IsNullOrEmpty(HttpProxyUsername) ? null : new NetworkCredential(HttpProxyUsername, HttpProxyPassword, HttpProxyDomain);
-                _client.ProxyClient = new HttpProxyClient(HttpProxyHostname, HttpProxyPort, credentials);
-            }
             return Run(() =>
             {
+                if (!string.IsNullOrEmpty(HttpProxyHostname))
+                {
+                    _client.ProxyClient = string.IsNullOrEmpty(HttpProxyUsername) ? new HttpProxyClient(HttpProxyHostname, HttpProxyPort)
+                        : new HttpProxyClient(HttpProxyHostname, HttpProxyPort, new NetworkCredential(HttpProxyUsername, HttpProxyPassword, HttpProxyDomain));
+                }
                 _client.Timeout = ConnectTimeout * 1000;
                 _client.Connect(host, Port, Ssl ? SecureSocketOptions.SslOnConnect : StartTls ? SecureSocketOptions.StartTls : SecureSocketOptions.None);
                 _client.Timeout = ReadTimeout * 1000;

@@ -44,7 +44,7 @@ namespace MqMailCheck.Tests
         public string DataFile => Path.Combine(_dir, "data.xml");
         public string Log => _log.ToString();
         public XElement Data => XDocument.Load(DataFile).Root;
-        public XElement Integration => Data.Descendants("integration").Single();
+        public XElement Integration => Data.Descendants("integration").Last();
         public XElement[] Tickets => Data.Elements("project").First().Elements("record").ToArray();
 
         /// <summary>
@@ -55,6 +55,11 @@ namespace MqMailCheck.Tests
             XDocument data = XDocument.Load(DataFile);
             change(data.Root);
             data.Save(DataFile);
+        }
+
+        public void Setting(string name, string value)
+        {
+            Edit(data => data.Elements("setting").Single(setting => (string)setting.Attribute("name") == name).Value = value);
         }
 
         /// <summary>
