@@ -281,6 +281,7 @@ namespace Chilkat
     public class MailMan : CkObject
     {
         private Pop3Client _client;
+        private IList<string> _uidls;
 
         public string MailHost { get; set; }
         public int MailPort { get; set; } = 110;
@@ -296,7 +297,7 @@ namespace Chilkat
         /// </summary>
         public List<string> GetUidls()
         {
-            return Run(() => Pop().GetMessageUids().ToList());
+            return Run(() => Pop().ToList());
         }
 
         /// <summary>
@@ -306,14 +307,18 @@ namespace Chilkat
         {
             return Run(() =>
             {
-                int index = Pop().GetMessageUids().IndexOf(uidl);
+                int index = Pop().IndexOf(uidl);
                 if (index < 0)
                     throw new InvalidOperationException("No message has the UIDL " + uidl + ".");
                 return new Email(_client.GetMessage(index));
             });
         }
 
-        private Pop3Client Pop()
+        /// <summary>
+        /// Connects and logs in once for the pass; gives the UIDLs, which stay as they are while the
+        /// connection lasts.
+        /// </summary>
+        private IList<string> Pop()
         {
             if (_client == null || !_client.IsAuthenticated)
             {
@@ -322,8 +327,9 @@ namespace Chilkat
                 _client.ServerCertificateValidationCallback = (sender, certificate, chain, errors) => true;
                 _client.Connect(MailHost, MailPort, PopSsl ? SecureSocketOptions.SslOnConnect : SecureSocketOptions.None);
                 _client.Authenticate(PopUsername, PopPassword);
+                _uidls = _client.GetMessageUids();
             }
-            return _client;
+            return _uidls;
         }
     }
 
