@@ -16,11 +16,11 @@ namespace MqMailCheck
         public object GetFlow(OAuth2 oa2)
         {
             string sUrl = oa2.StartAuth();
-            // A failed StartAuth is only logged; the URL is still opened and the polling still
-            // runs.
+            // A failed StartAuth is logged and gives null; no URL is opened and no polling runs.
             if (oa2.LastMethodSuccess != true)
             {
                 MqEventLog.LogError("Error:" + oa2.LastErrorText);
+                return null;
             }
             catalpult(sUrl);
 

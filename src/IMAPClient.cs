@@ -94,7 +94,7 @@ namespace MqMailCheck
 
                     }
 
-                    MqEventLog.LogInformation("Connected to :" + imap.ConnectedToHost + "  " + imap.SessionLog);
+                    MqEventLog.LogInformation("Connected to :" + imap.ConnectedToHost);
                     if (!success)
                     {
                         MqEventLog.LogError("Error from imap:" + imap.LastErrorText);
@@ -270,7 +270,6 @@ namespace MqMailCheck
                     success = imap.Connect(integration.Hostname);
                 }
                 MqEventLog.LogInformation("IMAPClient.Initialize IMAP is using a Connect timeout of '" + connectTimeout + "' as well as a Read timeout of '" + readTimeout + "'.");
-                success = true;
             }
             catch (Exception e)
             {
@@ -345,6 +344,8 @@ namespace MqMailCheck
                                 // Only the header is fetched, which is enough to read the date
                                 // without downloading the body.
                                 Email msg = imap.FetchSingleHeader(id, true);
+                                if (msg == null)
+                                    continue;
                                 DateTime emailDate = msg.EmailDate;
                                 // The date from GetDt replaces EmailDate when that call succeeds;
                                 // otherwise EmailDate is kept.

@@ -75,10 +75,11 @@ namespace MqMailCheck
 
         private void ProcessMailForAllProjects()
         {
+            MqCenCore.MqCensusSessionCore session = null;
             try
             {
                 MqEventLog.LogInformation("IncomingMailMonitor.ProcessMailForAllProjects, Process all projects ");
-                var session = new MqCenCore.MqCensusSessionCore();
+                session = new MqCenCore.MqCensusSessionCore();
                 var vlif = new MqCenCore.VNLogonInfoFile(MqCenCore.VNLogonInfoFile.GetServiceLogonInfoFile());
                 // If the trusted session does not open, no project is processed, but the integrity
                 // checker still runs and the session is still closed.
@@ -125,6 +126,9 @@ namespace MqMailCheck
             catch (Exception e)
             {
                 MqEventLog.LogError(e);
+                // A pass that fails after the session opened still closes it.
+                if (session != null)
+                    session.CloseSession();
             }
         }
 

@@ -376,6 +376,8 @@ namespace MqMailCheck
             catch (Exception ex)
             {
                 MqEventLog.LogError(ex);
+                // An e-mail whose checks could not run is marked as failed, to be tried again.
+                result = false;
             }
 
             return result;

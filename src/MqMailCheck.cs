@@ -116,9 +116,10 @@ namespace MqMailCheck
             GC.Collect();
 
             //
-            // Restart Timer
+            // Restart Timer, unless OnStop came during the check
             // 
-            _timer.Start();
+            if (_runningState.Running)
+                _timer.Start();
         }
         /// <summary>
         /// When implemented in a derived class, executes when a Stop command is sent to the service by the Service Control Manager (SCM). Specifies actions to take when a service stops running.
@@ -136,6 +137,7 @@ namespace MqMailCheck
             System.ServiceProcess.ServiceController ctlServiceController
                     = new System.ServiceProcess.ServiceController(ServiceName);
             ctlServiceController.Stop();
+            ctlServiceController.Dispose();
         }
     }
 

@@ -116,6 +116,11 @@ namespace MqMailCheck.Tests
             return Inbox(user, inbox => inbox.Fetch(new[] { new UniqueId((uint)uid) }, MessageSummaryItems.Flags).Single().Flags.Value.HasFlag(MessageFlags.Seen));
         }
 
+        /// <summary>
+        /// What dovecot has logged so far, in the file that .ci/run names.
+        /// </summary>
+        public static string ServerLog => File.ReadAllText(Environment.GetEnvironmentVariable("MQ_TEST_DOVECOT_LOG"));
+
         static T Inbox<T>(string user, Func<IMailFolder, T> work)
         {
             using (var client = new ImapClient())

@@ -122,10 +122,11 @@ namespace MqMailCheck.Tests
             using (var helpdesk = new Helpdesk("Hostname=" + host, "Port=" + port))
             {
                 Put("support", true, Message("Secure", Today));
+                int logged = ServerLog.Length;
                 helpdesk.Pass();
                 Assert.Single(helpdesk.Tickets);
                 Assert.Equal(retried, helpdesk.Log.Contains("Failed connecting, trying with StartTls = true"));
-                Assert.Equal(retried, helpdesk.Log.Contains("STARTTLS\r\n"));
+                Assert.Equal(port == 993, ServerLog.Substring(logged).Contains(", TLS, "));
             }
         }
 
@@ -164,7 +165,8 @@ namespace MqMailCheck.Tests
                 token("oauth-password");
                 helpdesk.Pass();
                 Assert.Single(helpdesk.Tickets);
-                Assert.Contains("AUTHENTICATE XOAUTH2", helpdesk.Log);
+                Assert.Contains("user=<oauth>, method=XOAUTH2", ServerLog);
+                Assert.DoesNotContain("AUTHENTICATE", helpdesk.Log);
 
                 Put("oauth", false, Message("Wrong token", Today));
                 token("wrong-token");
@@ -172,6 +174,13 @@ namespace MqMailCheck.Tests
                 Assert.Single(helpdesk.Tickets);
                 Assert.Contains("Error from imap:", helpdesk.Log);
             }
+        }
+
+        [Fact]
+        public void AnAuthorizationFlowThatFailsToStartGivesNoFlow()
+        {
+            object flow = Activator.CreateInstance(typeof(IncomingMailMonitor).Assembly.GetType("MqMailCheck.Flow"));
+            Assert.Null(flow.GetType().GetMethod("GetFlow").Invoke(flow, new object[] { new Chilkat.OAuth2() }));
         }
 
         [Fact]
@@ -191,7 +200,7 @@ namespace MqMailCheck.Tests
                 helpdesk.Pass();
                 Assert.Equal(new[] { "Still taken in" }, Subjects(helpdesk));
                 Assert.Contains("Error from imap:Authentication failed.", helpdesk.Log);
-                Assert.Contains("Error from imap:The ImapClient is not connected.", helpdesk.Log);
+                Assert.Contains("Error on Iniatilize:Connection refused", helpdesk.Log);
             }
         }
     }
