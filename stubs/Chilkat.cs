@@ -10,7 +10,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
-using System.Text;
 using MailKit;
 using MailKit.Net.Imap;
 using MailKit.Net.Pop3;
@@ -71,7 +70,6 @@ namespace Chilkat
     {
         private ImapClient _client;
         private IMailFolder _folder;
-        private MemoryStream _log;
 
         public bool KeepSessionLog { get; set; }
         public bool VerboseLogging { get; set; }
@@ -105,11 +103,6 @@ namespace Chilkat
         /// </summary>
         public string AuthMethod { get; set; }
         public string ConnectedToHost { get; private set; } = "";
-        public string SessionLog
-        {
-            get { return _log == null ? "" : Encoding.UTF8.GetString(_log.ToArray()); }
-        }
-
         private IMailFolder Folder
         {
             get { return _folder ?? throw new InvalidOperationException("No mailbox is selected."); }
@@ -123,8 +116,7 @@ namespace Chilkat
                 Ssl = Port == 993;
                 StartTls = false;
             }
-            _log = KeepSessionLog ? new MemoryStream() : null;
-            _client = _log == null ? new ImapClient() : new ImapClient(new ProtocolLogger(_log, true));
+            _client = new ImapClient();
             // Like the library's default, the server's certificate is accepted as it is.
             _client.ServerCertificateValidationCallback = (sender, certificate, chain, errors) => true;
             return Run(() =>
