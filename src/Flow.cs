@@ -1,6 +1,6 @@
 /*
  * Runs an interactive OAuth2 authorization with a Chilkat OAuth2 object. StartAuth produces a URL,
- * catalpult opens it through the shell, and the method then polls AuthFlowState until the flow
+ * OpenUrl opens it through the shell, and the method then polls AuthFlowState until the flow
  * finishes or about 30 seconds pass. The same object is returned only when the state is 3; states
  * 4 (denied), 5 (failed) and anything else are logged and give null.
  */
@@ -22,7 +22,7 @@ namespace MqMailCheck
                 MqEventLog.LogError("Error:" + oa2.LastErrorText);
                 return null;
             }
-            catalpult(sUrl);
+            OpenUrl(sUrl);
 
 
             int ms = 0;
@@ -58,7 +58,7 @@ namespace MqMailCheck
             return oa2;
         }
 
-        public void catalpult(string url)
+        public void OpenUrl(string url)
         {
             // UseShellExecute = true lets a URL open in the system's default handler instead of
             // being started as an executable.
