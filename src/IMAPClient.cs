@@ -219,13 +219,13 @@ namespace MqMailCheck
                 // A connect timeout that reads as 0 is replaced by 15.
                 int connectTimeout = MqCenUtils.IfNullL(session.Settings.GetPropertyValue(MqCenCore.ConfigurationItemManager.Property.ImapConnectTimeout, project));
                 if (connectTimeout == 0) // default value
-                    connectTimeout = 15;
+                    connectTimeout = MailboxProcessor.CONNECTION_TIMEOUT_DEFAULT;
                 imap.ConnectTimeout = connectTimeout;
 
                 // Same default rule for the read timeout: 0 becomes 15.
                 int readTimeout = MqCenUtils.IfNullL(session.Settings.GetPropertyValue(MqCenCore.ConfigurationItemManager.Property.ImapReadTimeout, project));
                 if (readTimeout == 0) // default value
-                    readTimeout = 15;
+                    readTimeout = MailboxProcessor.READ_TIMEOUT_DEFAULT;
                 imap.ReadTimeout = readTimeout;
 
                 // Get proxy settings

@@ -42,7 +42,7 @@ namespace MqMailCheck
             try
             {
                 bool useIMAP = false;
-                if (this._mailIntegration.Port == 993 || this._mailIntegration.Port == 143)    // Port numbers going forward
+                if (this._mailIntegration.Port == IMAPClient.DEFAULT_PORT || this._mailIntegration.Port == IMAPClient.UNSECURE_PORT)    // Port numbers going forward
                 {
                     useIMAP = true;   // false = Defaults to POP
                 }
