@@ -110,7 +110,6 @@ namespace MqMailCheck
                         }
                     }
 
-                    MessageSet msgset = null;
                     // Taken from the last processed UID plus one, or from the integration's start
                     // timestamp on a first run.
                     int uid_toprocess = GetUIDToProcess(integration, imap);
@@ -126,7 +125,7 @@ namespace MqMailCheck
 
                     // "UID n:*" asks for every message from n up to the highest UID, and the true
                     // argument makes the returned set hold UIDs rather than sequence numbers.
-                    msgset = imap.Search("UID " + uid_toprocess + ":*", true);
+                    MessageSet msgset = imap.Search("UID " + uid_toprocess + ":*", true);
                     if (!imap.LastMethodSuccess)
                     {
                         MqEventLog.LogError(imap.LastErrorText);
@@ -212,7 +211,7 @@ namespace MqMailCheck
                 if (dtsrec != null)
                 {
                      
-                    MqCenCore.Oauth2 oau = new MqCenCore.Oauth2(id_ci, session);
+                    new MqCenCore.Oauth2(id_ci, session);
                    
                  }
 
@@ -328,10 +327,9 @@ namespace MqMailCheck
             int uid_toprocess = 0;
             try
             {
-                MessageSet msgset = null;
                 // Formats the local date as dd-MMM-yyyy for the SINCE criterion; the true argument
                 // makes the set hold UIDs.
-                msgset = imap.Search("SINCE \"" + emailTimestamp.ToLocalTime().ToString("dd-MMM-yyyy") + "\"", true);
+                MessageSet msgset = imap.Search("SINCE \"" + emailTimestamp.ToLocalTime().ToString("dd-MMM-yyyy") + "\"", true);
                 if (imap.LastMethodSuccess)
                 {
                     if (msgset != null)
@@ -416,14 +414,13 @@ namespace MqMailCheck
                         }
                         else
                         {
-                            MessageSet msgset = null;
                             // A fromUID that is not a number makes int.Parse throw; the catch
                             // below logs it and an empty list is returned.
                             int uid_toprocess = int.Parse(fromUID);
                             MqEventLog.LogInformation("Searching for emails from UID " + uid_toprocess + " to " + toUID);
                             // toUID is placed into the criterion as given, so "*" would reach the
                             // newest message; with 100 and 150 the criterion is "UID 100:150".
-                            msgset = imap.Search("UID " + uid_toprocess + ":" + toUID, true);
+                            MessageSet msgset = imap.Search("UID " + uid_toprocess + ":" + toUID, true);
                             if (!imap.LastMethodSuccess)
                             {
                                 MqEventLog.LogError(imap.LastErrorText);
@@ -436,10 +433,9 @@ namespace MqMailCheck
                                 for (int i = 0; i < nmsgs; ++i)
                                 {
                                     int uid = msgset.GetId(i);
-                                    Email msg = null;
                                     // The true argument treats the id as a UID, matching the UID
                                     // search above.
-                                    msg = imap.FetchSingle(uid, true);
+                                    Email msg = imap.FetchSingle(uid, true);
                                     if (!imap.LastMethodSuccess)
                                     {
                                         MqEventLog.LogError(imap.LastErrorText);

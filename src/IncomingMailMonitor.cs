@@ -58,14 +58,13 @@ namespace MqMailCheck
         {
             try
             {
-                int i = 1;
                 Process proc = Process.GetCurrentProcess(); 
                 long s1 = proc.PrivateMemorySize64;
-                MqEventLog.LogInformation("Memory-" + i + ":" + s1 + "," + proc.Id);
+                MqEventLog.LogInformation("Memory-1:" + s1 + "," + proc.Id);
                 
                 ProcessMailForAllProjects();
                 s1 = proc.PrivateMemorySize64;
-                MqEventLog.LogInformation("Memory-" + i + " after all projects :" + s1 + "," + proc.Id);
+                MqEventLog.LogInformation("Memory-1 after all projects :" + s1 + "," + proc.Id);
             }
             catch (Exception e)
             {
@@ -140,9 +139,8 @@ namespace MqMailCheck
             // logged and the loop moves on to the next.
             try
             {
-                MqMailIntegrationCollection emailIntCol = null;
                 MqEventLog.LogInformation("IncomingMailMonitor.ProcessIntegrationsForProject, Processing project: " + project.Name);
-                emailIntCol = new MqMailIntegrationManager(session, project).GetMailIntegrations();
+                MqMailIntegrationCollection emailIntCol = new MqMailIntegrationManager(session, project).GetMailIntegrations();
                 MqMailIntegration emailInt;
                 Array iEmailIntArr = emailIntCol.Keys;
                

@@ -60,7 +60,7 @@ namespace MqMailCheck
                     mailman = InitializeChilkatManager();
 
                     // Get emails that have not previously been integrated
-                    messageUIDList = mr.GetMessages(mailman, this._mailIntegration as IMqMailIntegration, this._project, this._project.Session);
+                    messageUIDList = mr.GetMessages(mailman, this._mailIntegration, this._project, this._project.Session);
                 }
                 else // Use IMAP
                 {
