@@ -232,7 +232,7 @@ namespace MqMailCheck
                     MqCenCore.ConfigurationItemManager.ConfigurationItemType.Proxy, (int)MqCenCore.ConfigurationItemManager.Proxy.CensusMail);
                 if (proxyRecord != null)
                 {
-                    var proxyfvc = proxyRecord.GetFieldValues(
+                    var proxyFields = proxyRecord.GetFieldValues(
                         ConfigurationItem.DtsFields.Method.ID,
                         ConfigurationItem.DtsFields.Domain.ID,
                         ConfigurationItem.DtsFields.HostName.ID,
@@ -243,15 +243,15 @@ namespace MqMailCheck
 
                     // The proxy is configured only when the stored auth method is non-empty;
                     // otherwise the host, port and credentials in the record are ignored.
-                    imap.HttpProxyAuthMethod = proxyfvc.Get(ConfigurationItem.DtsFields.Method).ValueS;
+                    imap.HttpProxyAuthMethod = proxyFields.Get(ConfigurationItem.DtsFields.Method).ValueS;
                     if (!string.IsNullOrEmpty(imap.HttpProxyAuthMethod))
                     {
-                        imap.HttpProxyDomain = proxyfvc.Get(ConfigurationItem.DtsFields.Domain).ValueS;
-                        imap.HttpProxyHostname = proxyfvc.Get(ConfigurationItem.DtsFields.HostName).ValueS;
-                        imap.HttpProxyPort = proxyfvc.Get(ConfigurationItem.DtsFields.Port).ValueL;
-                        imap.HttpProxyUsername = proxyfvc.Get(ConfigurationItem.DtsFields.Username).ValueS;
+                        imap.HttpProxyDomain = proxyFields.Get(ConfigurationItem.DtsFields.Domain).ValueS;
+                        imap.HttpProxyHostname = proxyFields.Get(ConfigurationItem.DtsFields.HostName).ValueS;
+                        imap.HttpProxyPort = proxyFields.Get(ConfigurationItem.DtsFields.Port).ValueL;
+                        imap.HttpProxyUsername = proxyFields.Get(ConfigurationItem.DtsFields.Username).ValueS;
                         // The stored proxy password is decrypted before use.
-                        imap.HttpProxyPassword = MqCenUtils.Decrypt(proxyfvc.Get(ConfigurationItem.DtsFields.Password).ValueS);
+                        imap.HttpProxyPassword = MqCenUtils.Decrypt(proxyFields.Get(ConfigurationItem.DtsFields.Password).ValueS);
                     }
                 }
                 success = imap.Connect(integration.Hostname);

@@ -59,12 +59,12 @@ namespace MqMailCheck
             try
             {
                 Process proc = Process.GetCurrentProcess(); 
-                long s1 = proc.PrivateMemorySize64;
-                MqEventLog.LogInformation("Memory-1:" + s1 + "," + proc.Id);
+                long privateMemory = proc.PrivateMemorySize64;
+                MqEventLog.LogInformation("Memory-1:" + privateMemory + "," + proc.Id);
                 
                 ProcessMailForAllProjects();
-                s1 = proc.PrivateMemorySize64;
-                MqEventLog.LogInformation("Memory-1 after all projects :" + s1 + "," + proc.Id);
+                privateMemory = proc.PrivateMemorySize64;
+                MqEventLog.LogInformation("Memory-1 after all projects :" + privateMemory + "," + proc.Id);
             }
             catch (Exception e)
             {
@@ -106,8 +106,8 @@ namespace MqMailCheck
                 }
 
                 MqEventLog.LogInformation("starting IncomingEmailIntegrityChecker");
-                IncomingEmailIntegrityChecker iintch = new IncomingEmailIntegrityChecker();
-                iintch.Start();
+                IncomingEmailIntegrityChecker integrityChecker = new IncomingEmailIntegrityChecker();
+                integrityChecker.Start();
                 session.CloseSession();
                 // The session is disposed only when its type implements IDisposable.
                 if (session is IDisposable)

@@ -277,26 +277,26 @@ namespace MqMailCheck
         /// </summary>
         private VNSmtpSender InitializeSMTPSender(SMTPSettings settings, MqCenCore.MqCensusSessionCore session)
         {
-            VNSmtpSender _sender = new VNSmtpSender();
+            VNSmtpSender sender = new VNSmtpSender();
 
             try
             {
                 settings.LoadFromDB(session, testConnection: true);
-                _sender.Host = settings.Host;
-                _sender.Port = settings.Port;
-                _sender.Username = settings.Username;
-                _sender.Password = settings.Password;
-                _sender.LoginDomain = settings.LoginDomain;
-                _sender.EnableSsl = settings.EnableSsl;
+                sender.Host = settings.Host;
+                sender.Port = settings.Port;
+                sender.Username = settings.Username;
+                sender.Password = settings.Password;
+                sender.LoginDomain = settings.LoginDomain;
+                sender.EnableSsl = settings.EnableSsl;
 
-                MqEventLog.LogInformation("** SMTP CONFIG **\nHost: " + _sender.Host + ", \nPort: " + _sender.Port + ", \nUsername: " + _sender.Username + ", \nSSL: " + _sender.EnableSsl.ToString() + ", \nLogin Domain: " + _sender.LoginDomain, MqEventLog.EventLogLevel.Medium);
+                MqEventLog.LogInformation("** SMTP CONFIG **\nHost: " + sender.Host + ", \nPort: " + sender.Port + ", \nUsername: " + sender.Username + ", \nSSL: " + sender.EnableSsl.ToString() + ", \nLogin Domain: " + sender.LoginDomain, MqEventLog.EventLogLevel.Medium);
             }
             catch (Exception ex)
             {
                 MqEventLog.LogError(ex);
             }
 
-            return _sender;
+            return sender;
         }
 
 
